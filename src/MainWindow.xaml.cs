@@ -158,11 +158,14 @@ namespace Gasman_MPS_5_Year_Tool.WPF
         /// </summary>
         private void PollDevice(Object sender, ElapsedEventArgs e)
         {
-            if (!InProgress)
+            // InProgress is checked and polling set under portLock, as Update checks polling and
+            // sets InProgress, so an update cannot start between the check and the set.
+            Boolean claimed;
+            lock (portLock) { claimed = !InProgress; if (claimed) { polling = true; } }
+            if (claimed)
             {
                 // While polling is true, Update defers itself by setting toRun, so the port is not
                 // opened twice at once.
-                polling = true;
                 mBus = new ModBus.ModBus(SelectedItem);
                 try
                 {
@@ -190,8 +193,11 @@ namespace Gasman_MPS_5_Year_Tool.WPF
         private async void Update()
         {
             // When a poll is reading, the request is queued in toRun and PollDevice performs it
-            // after its read.
-            if (!polling)
+            // after its read. InProgress is set with the check under portLock, so no poll starts
+            // before the worker runs.
+            Boolean claimed;
+            lock (portLock) { claimed = !polling; if (claimed) { InProgress = true; } }
+            if (claimed)
             {
                 await Task.Run(() =>
                 {
@@ -199,7 +205,6 @@ namespace Gasman_MPS_5_Year_Tool.WPF
                     {
                         // These properties are set from a worker thread; the bindings receive the
                         // change notifications from that thread.
-                        InProgress = true;
                         IsEnabled = false;
                         Colour = Brushes.White;
                         mBus = new ModBus.ModBus(SelectedItem);
@@ -263,7 +268,7 @@ namespace Gasman_MPS_5_Year_Tool.WPF
         /// </summary>
         private Boolean ValidTimePeriod(UInt32 seconds)
         {
-            today = DateTime.Now;
+            today = DateTime.UtcNow;
             lowerLimit = today.AddHours(-24);
             upperLimit = today.AddHours(28);
             dueDate = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(seconds);
@@ -377,6 +382,7 @@ namespace Gasman_MPS_5_Year_Tool.WPF
         private System.Timers.Timer timer;
         private Boolean polling = false;
         private Boolean toRun = false;
+        private readonly Object portLock = new Object();
 
         private DateTime today;
         private DateTime lowerLimit;
