@@ -208,10 +208,10 @@ namespace Gasman_MPS_5_Year_Tool.WPF
                         IsEnabled = false;
                         Colour = Brushes.White;
                         mBus = new ModBus.ModBus(SelectedItem);
-                        Object serial = mBus.ReadText(1, 4, 8);
+                        String serial = mBus.ReadText(1, 4, 8);
                         // A blank serial number is logged as "Not Set".
-                        if ((string)serial == "") { serial = "Not Set"; }
-                        LogMessage($"S/N: {(string)serial}");
+                        if (serial == "") { serial = "Not Set"; }
+                        LogMessage($"S/N: {serial}");
                         LogMessage("Checking sensor type");
                         LogMessage($"Device is configured for: {GetSensorType()}");
 
