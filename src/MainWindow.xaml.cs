@@ -275,11 +275,9 @@ namespace Gasman_MPS_5_Year_Tool.WPF
             // The due date read from the device sits 15638400 seconds (181 days) after the build
             // date, so the build date is recovered by stepping back that amount.
             buildDate = dueDate.AddSeconds(-15638400);
-            Boolean ret = false;
             // Only a build date strictly inside the window from 24 hours ago to 28 hours ahead
             // passes; a unit built earlier or later is left unchanged.
-            if (buildDate > lowerLimit && buildDate < upperLimit) { ret = true; }
-            return ret;
+            return buildDate > lowerLimit && buildDate < upperLimit;
         }
 
         /// <summary>
